@@ -336,6 +336,7 @@ namespace CodeOrganizer
 				{
 					RemoveFirstKeyStroke();
 					CallBuiltinFunctions(builtinConfig);
+					CancelKeypress = true;
 				}
 			}
 			// Stored on every key so any two keys in a row can form a shortcut, even after one was
@@ -434,9 +435,9 @@ namespace CodeOrganizer
 			sourceLineText = GetSourceText(objTextDoc, objEditPt);
 			if(TryInsert(sourceLineText, regexp))
 			{
-				// Inserting after the match can shift lines. The code assumes the source line
-				// moved down by one and deletes one line further down.
-				objTextDoc.Selection.MoveToLineAndOffset(sourceLineNum + 1, 1, false);
+				// The line inserted two lines below the match moves the source line down by one
+				// only when it went in above it.
+				objTextDoc.Selection.MoveToLineAndOffset(objTextDoc.Selection.CurrentLine + 2 <= sourceLineNum ? sourceLineNum + 1 : sourceLineNum, 1, false);
 				objTextDoc.Selection.Delete(objTextDoc.Selection.ActivePoint.LineLength);
 			}
 		}
