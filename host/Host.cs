@@ -45,6 +45,7 @@ namespace CodeOrganizer.Host
 			extension.OnConnection(_application, ext_ConnectMode.ext_cm_AfterStartup, addIn, ref custom);
 			extension.OnStartupComplete(ref custom);
 
+			// Creating the handle here ties Invoke to this thread, where the message loop runs.
 			IntPtr handle				= _uiThread.Handle;
 			Thread reader				= new Thread(new ThreadStart(ReadInput));
 			reader.IsBackground			= true;

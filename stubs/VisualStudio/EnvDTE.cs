@@ -3,7 +3,6 @@
 namespace EnvDTE
 {
 	using System;
-	using System.Collections;
 	using System.Text.RegularExpressions;
 
 	public enum vsCommandStatus
