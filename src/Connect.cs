@@ -108,7 +108,7 @@ namespace CodeOrganizer
 		const string _menuPrefix			= @"Code Organizer - ";
 		DTE2 _applicationObject;
 		AddIn _addInInstance;
-		string[] _appliedExtensions;
+		string[] _appliedExtensions			= new string[0];
 		ArrayList _config					= new ArrayList();
 		ArrayList _builtin					= new ArrayList();
 		ArrayList _contextmenus				= new ArrayList();
@@ -436,9 +436,9 @@ namespace CodeOrganizer
 			if(TryInsert(sourceLineText, regexp))
 			{
 				// The line inserted two lines below the match moves the source line down by one
-				// only when it went in above it.
+				// only when it went in above it. The +1 also removes the source line's break.
 				objTextDoc.Selection.MoveToLineAndOffset(objTextDoc.Selection.CurrentLine + 2 <= sourceLineNum ? sourceLineNum + 1 : sourceLineNum, 1, false);
-				objTextDoc.Selection.Delete(objTextDoc.Selection.ActivePoint.LineLength);
+				objTextDoc.Selection.Delete(objTextDoc.Selection.ActivePoint.LineLength + 1);
 			}
 		}
 
@@ -580,8 +580,8 @@ namespace CodeOrganizer
 				XmlDocument xmlDoc			= new XmlDocument();
 				xmlDoc.XmlResolver			= null;
 				// The file must sit next to the add-in assembly. Any load or parse failure is
-				// swallowed by the catch below, leaving the config empty and _appliedExtensions
-				// null.
+				// swallowed by the catch below, leaving the config and _appliedExtensions empty, so
+				// that every key is typed as usual.
 				string assemblyLocation		= Path.GetDirectoryName(Assembly.GetExecutingAssembly().Location) + @"\RegularExpressions.xml";			xmlDoc.Load(assemblyLocation);
 				XmlElement configElement	= (XmlElement)xmlDoc.SelectSingleNode(@".//configuration[@active='true']");
 				_commandBarName				= configElement.GetAttribute("context");
@@ -768,14 +768,12 @@ namespace CodeOrganizer
 		{
 			ListBox listBox = (ListBox) sender;
 			// The index comes from the last pattern shortcut; the range check protects against a
-			// stale value.
-			if(_currentConfigIndex >= 0 && _currentConfigIndex < _config.Count)
+			// stale value. A double click on the empty area selects no name and only closes the form.
+			if(listBox.SelectedItem != null && _currentConfigIndex >= 0 && _currentConfigIndex < _config.Count)
 			{
 				Config config = (Config) _config[_currentConfigIndex];
 				if(config.ActionType == ActionType.Navigation)
 				{
-					// SelectedItem is null when the double click is on an empty area, and ToString
-					// then throws.
 					Navigate(config, listBox.SelectedItem.ToString()); 
 				}
 				else if(config.ActionType == ActionType.Selection)

@@ -2,6 +2,7 @@ namespace CodeOrganizer.Tests
 {
 	using System;
 	using System.Collections;
+	using System.IO;
 	using System.Reflection;
 	using System.Windows.Forms;
 	using EnvDTE;
@@ -23,11 +24,16 @@ namespace CodeOrganizer.Tests
 
 		public ConnectTests()
 		{
+			Connect(_connect);
+		}
+
+		void Connect(Connect connect)
+		{
 			AddIn addIn		= new AddIn();
 			addIn.ProgID	= "CodeOrganizer.Connect";
-			addIn.Object	= _connect;
+			addIn.Object	= connect;
 			Array custom	= new object[0];
-			_connect.OnConnection(_application, ext_ConnectMode.ext_cm_AfterStartup, addIn, ref custom);
+			connect.OnConnection(_application, ext_ConnectMode.ext_cm_AfterStartup, addIn, ref custom);
 		}
 
 		public void Dispose()
@@ -63,7 +69,7 @@ namespace CodeOrganizer.Tests
 			return null;
 		}
 
-		/// <summary>Selects a name in the match window's list and double-clicks it the way WinForms raises it.</summary>
+		/// <summary>Selects a name, or none for the empty area, in the match window's list and double-clicks it the way WinForms raises it.</summary>
 		void DoubleClick(string name)
 		{
 			ListBox list		= (ListBox) Window().Controls[0];
@@ -109,12 +115,30 @@ namespace CodeOrganizer.Tests
 			Assert.Equal(0, ContextMenu().Count);
 			Assert.Equal(Sample + "`m", Text());
 			Assert.Null(Window());
+
+			// Without its configuration the add-in types every key as usual.
+			string configuration = Path.Combine(Path.GetDirectoryName(typeof(Connect).Assembly.Location), "RegularExpressions.xml");
+			File.Move(configuration, configuration + ".off");
+			try
+			{
+				Connect(new Connect());
+				_application.TypeKeys("x");
+				Assert.Equal(Sample + "`mx", Text());
+			}
+			finally
+			{
+				File.Move(configuration + ".off", configuration);
+			}
 		}
 
 		[Fact]
 		public void NavigationListsNamesInOrderAndJumpsToTheChosenOne()
 		{
 			Open("Sample.cs", Sample, 1);
+			_application.TypeKeys("`m");
+			DoubleClick(null);
+			Assert.Null(Window());
+			Assert.Equal(1, _selection.CurrentLine);
 			_application.TypeKeys("`m");
 			Assert.Equal("Methods", Window().Text);
 			Assert.Equal(new object[] { "Alpha", "Beta" }, new ArrayList(((ListBox) Window().Controls[0]).Items).ToArray());
@@ -138,7 +162,7 @@ namespace CodeOrganizer.Tests
 			Open("Sample.cs", Sample, 3);
 			_application.TypeKeys("`t");
 			DoubleClick("Beta");
-			Assert.Equal("class Sample\n{\n\n\tpublic void Beta()\n\t{\n\tint x;\n\t}\n\tpublic void Alpha()\n\t{\n\t}\n\tint y;\n}\n", Text());
+			Assert.Equal("class Sample\n{\n\tpublic void Beta()\n\t{\n\tint x;\n\t}\n\tpublic void Alpha()\n\t{\n\t}\n\tint y;\n}\n", Text());
 		}
 
 		[Fact]
@@ -185,7 +209,7 @@ namespace CodeOrganizer.Tests
 			CommandBarPopup transfer = (CommandBarPopup) Entry(ContextMenu(), "Code Organizer - Move the line into a method");
 			transfer.Execute();
 			Entry(transfer.Controls, "Beta").Execute();
-			Assert.Equal("class Sample\n{\n\tint x;\n\tpublic void Beta()\n\t{\n\tint y;\n\t}\n\tpublic void Alpha()\n\t{\n\t}\n\n}\n", Text());
+			Assert.Equal("class Sample\n{\n\tint x;\n\tpublic void Beta()\n\t{\n\tint y;\n\t}\n\tpublic void Alpha()\n\t{\n\t}\n}\n", Text());
 		}
 
 		[Fact]
