@@ -278,8 +278,8 @@ namespace CodeOrganizer
 			{
 				for(int i=0;i<_appliedExtensions.Length;i++)
 				{
-					// Case-sensitive suffix test, so ".CS" does not match ".cs".
-					if(_applicationObject.ActiveDocument.FullName.EndsWith(_appliedExtensions[i]))
+					// Suffix test in any case, as file names are, so ".CS" matches ".cs".
+					if(_applicationObject.ActiveDocument.FullName.ToLower().EndsWith(_appliedExtensions[i].ToLower()))
 					{
 						valid = true;
 						break;
@@ -303,6 +303,9 @@ namespace CodeOrganizer
 				// deleted before acting.
 				RemoveFirstKeyStroke();
 				GetRegionString(config.RegionExpression, ref region);
+				// The second key is cancelled too, so that a shortcut whose region is empty leaves no
+				// half of itself in the text.
+				CancelKeypress = true;
 
 				if(region.Length > 0)
 				{
@@ -320,11 +323,6 @@ namespace CodeOrganizer
 						}
 
 					retMatches.Sort();
-
-				
-					 // Only the second key is cancelled, and only when a region was found;
-					 // otherwise it is typed as usual.
-					 CancelKeypress = true;
 
 					DisplayResults(config, retMatches);
 				}
@@ -705,13 +703,11 @@ namespace CodeOrganizer
 		}
 
 		/// <summary>
-		/// Joins group matchIndex from the n-th match: group 0 of the first match, group 1 of the
-		/// second, and so on. A pattern without enough groups adds empty text.
+		/// Joins the text of every match of the region expression.
 		/// </summary>
 		private void GetRegionString(string regexp, ref string region)
 		{
 			TextDocument doc = null;
-			int matchIndex = 0;
 			string docContents = string.Empty;
 
 			if(_applicationObject.ActiveDocument != null)
@@ -722,8 +718,7 @@ namespace CodeOrganizer
 				System.Text.RegularExpressions.MatchCollection matches = Regex.Matches(docContents, regexp, RegexOptions.Singleline);
 				foreach(System.Text.RegularExpressions.Match m in matches)
 				{
-					region = region + m.Groups[matchIndex].Value;
-					matchIndex++;
+					region = region + m.Value;
 				}
 			}
 		}

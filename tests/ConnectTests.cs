@@ -232,11 +232,11 @@ namespace CodeOrganizer.Tests
 		}
 
 		[Fact]
-		public void ShortcutWithoutRegionRemovesTheFirstKeyAndTypesTheSecond()
+		public void ShortcutWithoutRegionTypesNeitherKey()
 		{
 			Open("Empty.cs", "", 1);
 			_application.TypeKeys("`m");
-			Assert.Equal("m", Text());
+			Assert.Equal("", Text());
 			Assert.Null(Window());
 		}
 
