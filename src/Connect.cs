@@ -434,9 +434,9 @@ namespace CodeOrganizer
 			if(TryInsert(sourceLineText, regexp))
 			{
 				// The line inserted two lines below the match moves the source line down by one
-				// only when it went in above it. The +1 also removes the source line's break.
+				// only when it went in above it.
 				objTextDoc.Selection.MoveToLineAndOffset(objTextDoc.Selection.CurrentLine + 2 <= sourceLineNum ? sourceLineNum + 1 : sourceLineNum, 1, false);
-				objTextDoc.Selection.Delete(objTextDoc.Selection.ActivePoint.LineLength + 1);
+				CutSourceLine(objTextDoc, objEditPt, sourceLineText);
 			}
 		}
 
