@@ -160,7 +160,7 @@ namespace CodeOrganizer
 			{
 				if(commandName == "CodeOrganizer.Connect.CodeOrganizer")
 				{
-					status = (vsCommandStatus)vsCommandStatus.vsCommandStatusSupported|vsCommandStatus.vsCommandStatusEnabled;
+					status = vsCommandStatus.vsCommandStatusSupported|vsCommandStatus.vsCommandStatusEnabled;
 					return;
 				}
 			}
@@ -197,7 +197,7 @@ namespace CodeOrganizer
 				Config currentConfig = (Config) _contextmenus[_contextmenus.Count - configIndex];
 				// The button caption is the matched name, appended to the pattern's prefix to find
 				// that item again.
-				string selectString = currentConfig.Expression + ((CommandBarButton)oControl).Caption;
+				string selectString = currentConfig.Expression + oControl.Caption;
 				if(currentConfig.ActionType == ActionType.Navigation)
 				{
 					if(NavigateToMatch(selectString))
@@ -218,7 +218,7 @@ namespace CodeOrganizer
 		{
 			string regExp		= null;
 			// Parameter must be "Back" or "Forward"; anything else throws here.
-			NavigationButtons nb = (NavigationButtons) Enum.Parse(typeof(NavigationButtons), ((CommandBarButton)Ctrl).Parameter);
+			NavigationButtons nb = (NavigationButtons) Enum.Parse(typeof(NavigationButtons), Ctrl.Parameter);
 			string fileName		= _applicationObject.ActiveDocument.FullName;
 			NavigationInfo nav	= null;
 
