@@ -573,14 +573,15 @@ namespace CodeOrganizer
 			{
 				XmlNodeList	nodelist		= null;
 				XmlElement	element			= null;
-				string		caption			= string.Empty;
+				string		endExpression	= string.Empty;
 				string		context			= string.Empty;
 				XmlDocument xmlDoc			= new XmlDocument();
 				xmlDoc.XmlResolver			= null;
 				// The file must sit next to the add-in assembly. Any load or parse failure is
 				// swallowed by the catch below, leaving the config and _appliedExtensions empty, so
 				// that every key is typed as usual.
-				string assemblyLocation		= Path.GetDirectoryName(Assembly.GetExecutingAssembly().Location) + @"\RegularExpressions.xml";			xmlDoc.Load(assemblyLocation);
+				string configurationPath	= Path.GetDirectoryName(Assembly.GetExecutingAssembly().Location) + @"\RegularExpressions.xml";
+				xmlDoc.Load(configurationPath);
 				XmlElement configElement	= (XmlElement)xmlDoc.SelectSingleNode(@".//configuration[@active='true']");
 				_commandBarName				= configElement.GetAttribute("context");
 				string appliedExtensions	= configElement.GetAttribute("appliedExtension");
@@ -590,65 +591,65 @@ namespace CodeOrganizer
 				for (int i=0; i < nodelist.Count; i++)
 				{
 					element					= (XmlElement) nodelist[i];
-					Config csh				= new Config();
-					csh.RegionExpression	= element.GetAttribute("regionexpression");
-					csh.Expression			= element.GetAttribute("expression");
-					caption					= element.GetAttribute("endexpression");
-					if (caption == null || caption == string.Empty)
-						caption				= _defaultEndExpression;
-					csh.EndExpression		= caption;
-					csh.FirstKey			= element.GetAttribute("firstkey");
-					csh.SecondKey			= element.GetAttribute("secondkey");
-					csh.Caption				= element.GetAttribute("caption");
+					Config item				= new Config();
+					item.RegionExpression	= element.GetAttribute("regionexpression");
+					item.Expression			= element.GetAttribute("expression");
+					endExpression			= element.GetAttribute("endexpression");
+					if (endExpression == null || endExpression == string.Empty)
+						endExpression		= _defaultEndExpression;
+					item.EndExpression		= endExpression;
+					item.FirstKey			= element.GetAttribute("firstkey");
+					item.SecondKey			= element.GetAttribute("secondkey");
+					item.Caption			= element.GetAttribute("caption");
 					// The parent element's name (navigation, selection or transfer) sets the
 					// action type. Any other name leaves the default, Navigation.
 					context					= element.ParentNode.LocalName;
 					if(context == ActionType.Navigation.ToString().ToLower())
 					{
-						csh.ActionType = ActionType.Navigation;
+						item.ActionType = ActionType.Navigation;
 					}
 					else if(context == ActionType.Selection.ToString().ToLower())
 					{
-						csh.ActionType = ActionType.Selection;
+						item.ActionType = ActionType.Selection;
 					}
 					else if(context == ActionType.Transfer.ToString().ToLower())
 					{
-						csh.ActionType = ActionType.Transfer;
+						item.ActionType = ActionType.Transfer;
 					}
 					context					= element.GetAttribute("contextmenu");
 					if (context != null && context != string.Empty && context == "true")
 					{
-						csh.IsContextMenu = true;
+						item.IsContextMenu = true;
 						// Context menu items are kept twice, here and in config, and are indexed
 						// from the end by oControl_Click.
-						_contextmenus.Add(csh);
+						_contextmenus.Add(item);
 					}
 					else
 					{
-						csh.IsContextMenu = false;
+						item.IsContextMenu = false;
 					}
 
-					config.Add(csh);
+					config.Add(item);
 				}
 
 				nodelist = configElement.SelectNodes(".//builtin");
 				for (int i=0; i < nodelist.Count; i++)
 				{
 					element = (XmlElement) nodelist[i];
-					BuiltinConfig csh		= new BuiltinConfig();
-					csh.FirstKey			= element.GetAttribute("firstkey");
-					csh.SecondKey			= element.GetAttribute("secondkey");
-					csh.Name				= element.GetAttribute("name");
+					BuiltinConfig builtin	= new BuiltinConfig();
+					builtin.FirstKey		= element.GetAttribute("firstkey");
+					builtin.SecondKey		= element.GetAttribute("secondkey");
+					builtin.Name			= element.GetAttribute("name");
 					context					= element.GetAttribute("contextmenu");
 					if (context != null && context != string.Empty && context == "true")
 					{
-						csh.IsContextMenu = true;
+						builtin.IsContextMenu = true;
 					}
 					else
 					{
-						csh.IsContextMenu = false;
+						builtin.IsContextMenu = false;
 					}
-					_builtin.Add(csh);
+					_builtin.Add(builtin);
 				}
 			}
 			catch(Exception) {}
