@@ -416,8 +416,7 @@ namespace CodeOrganizer
 			{
 				doc = (TextDocument) _applicationObject.ActiveDocument.Object("");
 				EditPoint start = doc.Selection.ActivePoint.CreateEditPoint();
-				EditPoint end = start.CreateEditPoint();
-				end.Insert(selItem);
+				start.Insert(selItem);
 			}
 		}
 
@@ -428,9 +427,8 @@ namespace CodeOrganizer
 		{
 			TextDocument objTextDoc = (TextDocument)_applicationObject.ActiveDocument.Object("TextDocument");
 			EditPoint objEditPt = objTextDoc.StartPoint.CreateEditPoint();
-			string sourceLineText;
 			int sourceLineNum = objTextDoc.Selection.CurrentLine;
-			sourceLineText = GetSourceText(objTextDoc, objEditPt);
+			string sourceLineText = GetSourceText(objTextDoc, objEditPt);
 			if(TryInsert(sourceLineText, regexp))
 			{
 				// The line inserted two lines below the match moves the source line down by one
@@ -443,12 +441,10 @@ namespace CodeOrganizer
 		private string GetSourceText(TextDocument objTextDoc, EditPoint objEditPt)
 		{
 			TextSelection objTextSel = objTextDoc.Selection;
-			string text;
 			int currentLine = objTextSel.CurrentLine;
 			// GetLines takes an end line that is not included, so this reads exactly the caret
 			// line without its line break.
-			text = objEditPt.GetLines(currentLine, currentLine + 1);
-			return text;
+			return objEditPt.GetLines(currentLine, currentLine + 1);
 		}
 
 		private void CutSourceLine(TextDocument objTextDoc, EditPoint objEditPt, string sourceLineText)
@@ -456,8 +452,7 @@ namespace CodeOrganizer
 			TextSelection objTextSel = objTextDoc.Selection;
 			int currentLine = objTextSel.CurrentLine;
 			sourceLineText = objEditPt.GetLines(currentLine, currentLine + 1);
-			EditPoint objEdPntLocal;
-			objEdPntLocal = objTextSel.ActivePoint.CreateEditPoint();
+			EditPoint objEdPntLocal = objTextSel.ActivePoint.CreateEditPoint();
 			// The +1 also removes the line break after the text.
 			objEdPntLocal.Delete(sourceLineText.Length + 1);
 		}
@@ -465,13 +460,10 @@ namespace CodeOrganizer
 		private bool TryInsert(string sourceLineText, string regexp)
 		{
 			TextRanges myTextRange = null;
-			TextDocument doc = null;
-			EditPoint epFunc = null;
-			doc = (TextDocument)_applicationObject.ActiveDocument.Object("");
-			bool found = false;
+			TextDocument doc = (TextDocument)_applicationObject.ActiveDocument.Object("");
 			// Searches forward from the caret, then backward, so a match anywhere in the document
 			// is found.
-			found = doc.Selection.FindPattern(regexp, (int) vsFindOptions.vsFindOptionsRegularExpression, ref myTextRange);
+			bool found = doc.Selection.FindPattern(regexp, (int) vsFindOptions.vsFindOptionsRegularExpression, ref myTextRange);
 			if(!found)
 			{
 				found = doc.Selection.FindPattern(regexp, (int)(vsFindOptions.vsFindOptionsRegularExpression | vsFindOptions.vsFindOptionsBackwards), ref myTextRange);
@@ -479,7 +471,7 @@ namespace CodeOrganizer
 			doc.Selection.Cancel();
 			if(found)
 			{
-				epFunc = doc.Selection.ActivePoint.CreateEditPoint();
+				EditPoint epFunc = doc.Selection.ActivePoint.CreateEditPoint();
 				// Inserts two lines below the matched line, starting at column 1.
 				epFunc.MoveToLineAndOffset(doc.Selection.CurrentLine + 2, 1);
 				epFunc.Insert(sourceLineText + "\n");
@@ -506,11 +498,10 @@ namespace CodeOrganizer
 			{
 				doc = (TextDocument) _applicationObject.ActiveDocument.Object("");
 				EditPoint start = doc.Selection.ActivePoint.CreateEditPoint();
-				EditPoint end = start.CreateEditPoint();
 				// Steps back one character from the caret and deletes it, which is the first key
 				// of the shortcut.
-				end.CharLeft(1);
-				end.Delete(1);
+				start.CharLeft(1);
+				start.Delete(1);
 			}
 		}
 
@@ -523,8 +514,6 @@ namespace CodeOrganizer
 			if(_applicationObject.ActiveDocument != null)
 			{
 				doc = (TextDocument) _applicationObject.ActiveDocument.Object("");
-				EditPoint start = doc.Selection.ActivePoint.CreateEditPoint();
-				EditPoint end = start.CreateEditPoint();
 				// Clears any selection so the search starts from the caret rather than the
 				// selected text.
 				doc.Selection.Cancel();
@@ -716,8 +705,8 @@ namespace CodeOrganizer
 				doc = (TextDocument) _applicationObject.ActiveDocument.Object("");
 				EditPoint start = doc.StartPoint.CreateEditPoint();
 				docContents = start.GetText(doc.EndPoint);
-				System.Text.RegularExpressions.MatchCollection matches = Regex.Matches(docContents, regexp, RegexOptions.Singleline);
-				foreach(System.Text.RegularExpressions.Match m in matches)
+				MatchCollection matches = Regex.Matches(docContents, regexp, RegexOptions.Singleline);
+				foreach(Match m in matches)
 				{
 					region = region + m.Value;
 				}
@@ -726,8 +715,7 @@ namespace CodeOrganizer
 
 		private Point GetLocation()
 		{
-			TextDocument doc = null;
-			doc = (TextDocument) _applicationObject.ActiveDocument.Object("");
+			TextDocument doc = (TextDocument) _applicationObject.ActiveDocument.Object("");
 			int col = doc.Selection.ActivePoint.VirtualDisplayColumn;
 			int row = doc.Selection.ActivePoint.Line;
 			return new Point(col*1000,row*1000);
