@@ -12,7 +12,7 @@ namespace CodeOrganizer.Tests
 	using Xunit;
 
 	/// <summary>
-	/// The jobs, run through the add-in as the host joins it, with the shipped RegularExpressions.xml.
+	/// What the add-in does, run through it as the host joins it, with the shipped RegularExpressions.xml.
 	/// </summary>
 	public class ConnectTests : IDisposable
 	{
